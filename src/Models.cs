@@ -1,0 +1,4 @@
+namespace BrivoLio
+{
+    enum Level { Info, Suspicious, Found }
+}
