@@ -11,22 +11,22 @@ namespace BrivoLio.Tests
         [Fact]
         public void StrongHitIgnoresCaseAndPunctuation()
         {
-            Assert.Equal("nursultan", BrivoLio.Rules.StrongHit("Nur-Sultan Client.exe"));
-            Assert.Equal("nursultan", BrivoLio.Rules.StrongHit("nursultan.jar"));
-            Assert.Equal("meteorclient", BrivoLio.Rules.StrongHit("Meteor_Client 0.5.8"));
+            Assert.Equal("nursultan", Rules.StrongHit("Nur-Sultan Client.exe"));
+            Assert.Equal("nursultan", Rules.StrongHit("nursultan.jar"));
+            Assert.Equal("meteorclient", Rules.StrongHit("Meteor_Client 0.5.8"));
             foreach (string ordinary in new[] { "sodium-fabric-0.5.3.jar", "OptiFine_1.20.1.jar", "Discord.exe", "javaw.exe", "fabric-api.jar" })
-                Assert.Null(BrivoLio.Rules.StrongHit(ordinary));
+                Assert.Null(Rules.StrongHit(ordinary));
         }
 
         [Fact]
         public void ToolsAndModeratorWords()
         {
-            Assert.Matches(BrivoLio.Rules.Tools, "ProcessHacker.exe");
-            Assert.Matches(BrivoLio.Rules.Tools, "Extreme Injector v3.exe");
-            Assert.Matches(BrivoLio.Rules.Tools, "OP AutoClicker.exe");
-            Assert.DoesNotMatch(BrivoLio.Rules.Tools, "javaw.exe");
-            Assert.Matches(BrivoLio.Rules.ModeratorFiles, "AutoBuy.jar");
-            Assert.DoesNotMatch(BrivoLio.Rules.ModeratorFiles, "sodium.jar");
+            Assert.Matches(Rules.Tools, "ProcessHacker.exe");
+            Assert.Matches(Rules.Tools, "Extreme Injector v3.exe");
+            Assert.Matches(Rules.Tools, "OP AutoClicker.exe");
+            Assert.DoesNotMatch(Rules.Tools, "javaw.exe");
+            Assert.Matches(Rules.ModeratorFiles, "AutoBuy.jar");
+            Assert.DoesNotMatch(Rules.ModeratorFiles, "sodium.jar");
         }
 
         [Fact]
@@ -37,11 +37,11 @@ namespace BrivoLio.Tests
             File.WriteAllText(path, "# secret-side comment\n\n  " + hash + "  Some Loader 2\nShadow-Hack Client\n---\n");
             try
             {
-                BrivoLio.Rules.LoadExternal();
-                Assert.Equal("Some Loader 2", BrivoLio.Rules.Hashes[new string('a', 64)]);
-                Assert.Equal("shadowhackclient", BrivoLio.Rules.StrongHit("ShadowHackClient_v2.exe"));
-                Assert.Null(BrivoLio.Rules.StrongHit("secretsidecomment.exe"));
-                Assert.Null(BrivoLio.Rules.StrongHit("sodium.jar"));
+                Rules.LoadExternal();
+                Assert.Equal("Some Loader 2", Rules.Hashes[new string('a', 64)]);
+                Assert.Equal("shadowhackclient", Rules.StrongHit("ShadowHackClient_v2.exe"));
+                Assert.Null(Rules.StrongHit("secretsidecomment.exe"));
+                Assert.Null(Rules.StrongHit("sodium.jar"));
             }
             finally { File.Delete(path); }
         }

@@ -10,7 +10,7 @@ namespace BrivoLio.Tests
 {
     public class ScanTests
     {
-        static readonly string Rules = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rules.txt");
+        static readonly string RulesFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rules.txt");
 
         static byte[] FabricMod(string id, byte[] code) => Fixture.Zip(
             ("fabric.mod.json", "{\"id\": \"" + id + "\", \"name\": \"" + id + "\", \"authors\": [\"someone\"]}"),
@@ -33,7 +33,7 @@ namespace BrivoLio.Tests
             mc.Write("mods/broken.jar", new byte[2048]);
             mc.Write("mods/tiny.jar", new byte[100]);
             string hash = BitConverter.ToString(SHA256.Create().ComputeHash(known)).Replace("-", "").ToLowerInvariant();
-            File.WriteAllText(Rules, hash + " Known Loader\n");
+            File.WriteAllText(RulesFile, hash + " Known Loader\n");
             try
             {
                 var (scanner, _) = mc.Cli();
@@ -49,7 +49,7 @@ namespace BrivoLio.Tests
                 Assert.Equal(new[] { "broken.jar (" + Path.Combine(mc.Root, "mods", "broken.jar") + "): называется .jar, но не открывается как архив" }, suspicious);
                 Assert.Equal(8, scanner.JarsScanned);
             }
-            finally { File.Delete(Rules); }
+            finally { File.Delete(RulesFile); }
         }
 
         [Fact]
