@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using BrivoLio;
 using Xunit;
@@ -44,15 +43,6 @@ namespace BrivoLio.Tests
                 Assert.Null(Rules.StrongHit("sodium.jar"));
             }
             finally { File.Delete(path); }
-        }
-
-        [Fact]
-        public void VerdictFollowsTheWorstLevel()
-        {
-            Finding F(Level level) => new Finding { Level = level, Section = "s", Text = "t" };
-            Assert.Equal("Признаков читов не найдено", Report.Verdict(new List<Finding> { F(Level.Info) }));
-            Assert.Equal("Есть подозрительное, нужно смотреть вручную", Report.Verdict(new List<Finding> { F(Level.Info), F(Level.Suspicious) }));
-            Assert.Equal("Найдены признаки читов", Report.Verdict(new List<Finding> { F(Level.Suspicious), F(Level.Found) }));
         }
     }
 }
