@@ -42,4 +42,59 @@ internal static class Native
         RegQueryInfoKey(key.Handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero,
             IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, out long time) == 0
             ? DateTime.FromFileTimeUtc(time) : null;
+
+    // WINTRUST_FILE_INFO
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct TrustFile
+    {
+        public int Size;
+        public string Path;
+        public IntPtr Handle;
+        public IntPtr KnownSubject;
+    }
+
+    // WINTRUST_DATA
+    [StructLayout(LayoutKind.Sequential)]
+    private struct TrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public int UiChoice;
+        public int RevocationChecks;
+        public int UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public int ProvFlags;
+        public int UiContext;
+        public IntPtr SignatureSettings;
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr window, ref Guid action, ref TrustData data);
+
+    // подпись Authenticode цела и ведёт к доверенному корню; без окон и без походов в сеть
+    public static bool Trusted(string path)
+    {
+        var file = new TrustFile { Size = Marshal.SizeOf(typeof(TrustFile)), Path = path };
+        IntPtr pointer = Marshal.AllocHGlobal(file.Size);
+        Marshal.StructureToPtr(file, pointer, false);
+        try
+        {
+            var data = new TrustData
+            {
+                Size = Marshal.SizeOf(typeof(TrustData)), UiChoice = 2, UnionChoice = 1, File = pointer,
+                ProvFlags = 0x1000,
+            };
+            var verifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+            return WinVerifyTrust(IntPtr.Zero, ref verifyV2, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure(pointer, typeof(TrustFile));
+            Marshal.FreeHGlobal(pointer);
+        }
+    }
 }

@@ -230,7 +230,7 @@ internal sealed class Scanner
         {
             X509Certificate cert = X509Certificate.CreateFromSignedFile(path);
             var c2 = new X509Certificate2(cert);
-            return c2.Subject.Length > 0;
+            return c2.Subject.Length > 0 && Native.Trusted(path);
         }
         catch (Exception) { return false; }
     }
@@ -506,7 +506,7 @@ internal sealed class Scanner
     {
         // 25565 открывает не только Minecraft, поэтому считаем только запущенную Java
         var javaPids = new HashSet<int>(JavaPids());
-        var start = new System.Diagnostics.ProcessStartInfo("netstat", "-ano -p TCP")
+        var start = new System.Diagnostics.ProcessStartInfo("netstat", "-ano")
         { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
         using var proc = Process.Start(start)!;
         string netstat = proc.StandardOutput.ReadToEnd();
@@ -977,7 +977,7 @@ internal sealed class Scanner
         var first = new int[count];
         var second = new int[count];
         var tags = new byte[count];
-        for (int i = 1; i < count && pos < data.Length; i++)
+        for (int i = 1; i < count && pos + 4 < data.Length; i++)
         {
             int tag = data[pos];
             tags[i] = (byte)tag;
@@ -1355,7 +1355,7 @@ internal sealed class Scanner
             if (hit != null && ext == ".exe")
             {
                 string? signer = Signer(file);
-                if (signer != null && TrustedSigner.IsMatch(signer)) hit = null;
+                if (signer != null && TrustedSigner.IsMatch(signer) && IsSigned(file)) hit = null;
             }
             if (hit != null)
                 Add(ext is ".jar" or ".exe" ? Level.Found : Level.Suspicious, "Файлы на дисках", $"{file}: в имени {hit}");
@@ -1421,7 +1421,7 @@ internal sealed class Scanner
         string? signer = Signer(path);
         if (signer != null && CheatSigner.IsMatch(signer))
             Add(Level.Found, section, $"{Path.GetFileName(path)} ({path}): подпись как у образца лоадера Nursultan: {signer}");
-        if (signer != null && TrustedSigner.IsMatch(signer)) return;
+        if (signer != null && TrustedSigner.IsMatch(signer) && IsSigned(path)) return;
 
         byte[] buf;
         using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))

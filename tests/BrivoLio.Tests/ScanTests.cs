@@ -32,6 +32,7 @@ namespace BrivoLio.Tests
             mc.Write("mods/fabric-loader.jar", FabricMod("fabricloader", Combat));
             mc.Write("mods/broken.jar", new byte[2048]);
             mc.Write("mods/tiny.jar", new byte[100]);
+            mc.Write("mods/cut.jar", Fixture.Zip(("a/Cut.class", new byte[] { 0xCA, 0xFE, 0xBA, 0xBE, 0, 0, 0, 52, 0, 2, 7 })));
             string hash = BitConverter.ToString(SHA256.Create().ComputeHash(known)).Replace("-", "").ToLowerInvariant();
             File.WriteAllText(RulesFile, hash + " Known Loader\n");
             try
@@ -44,10 +45,12 @@ namespace BrivoLio.Tests
                 Assert.Contains(found, t => t.StartsWith("known.jar (") && t.EndsWith(": хеш совпал, это Known Loader"));
                 Assert.Contains(found, t => t.StartsWith("fastcombat.jar (") &&
                     t.EndsWith(": похоже на чит (5 баллов): сам атакует, машет рукой и поворачивает игрока: автоматизация боя"));
-                Assert.DoesNotContain(scanner.Findings, f => f.Text.StartsWith("fabric-loader.jar") || f.Text.StartsWith("tiny.jar"));
+                Assert.DoesNotContain(scanner.Findings, f => f.Text.StartsWith("fabric-loader.jar") || f.Text.StartsWith("tiny.jar") ||
+                    f.Text.StartsWith("cut.jar"));
                 var suspicious = Fixture.Texts(scanner, Level.Suspicious, "Minecraft");
                 Assert.Equal(new[] { "broken.jar (" + Path.Combine(mc.Root, "mods", "broken.jar") + "): называется .jar, но не открывается как архив" }, suspicious);
-                Assert.Equal(8, scanner.JarsScanned);
+                Assert.Equal(9, scanner.JarsScanned);
+                Assert.Empty(scanner.Skipped);
             }
             finally { File.Delete(RulesFile); }
         }
