@@ -389,12 +389,12 @@ internal sealed class Scanner
             "Doomsday Client", "exloader", "doomsdayargs" };
         string[] fileClasses = { "net/java/l", "net/java/g", "net/java/k", "net/java/y" };
         var fileBytes = fileClasses.Select(s => Encoding.ASCII.GetBytes(s)).ToArray();
-        var titles = strings.Select(s => Encoding.ASCII.GetBytes(s)).ToArray();
+        var stringBytes = strings.Select(s => Encoding.ASCII.GetBytes(s)).ToArray();
         string[] words = { "KillAura", "TriggerBot", "AimAssist", "AutoCrystal", "CrystalAura",
             "WallHack", "NoSlowDown", "ChestStealer", "AutoTotem", "ClickGui", "SilentAim",
             "BlockESP", "EntityESP", "PlayerESP" };
         var needles = packages.Select(s => Encoding.ASCII.GetBytes(s)).ToArray();
-        var withWords = words.Select(s => Encoding.ASCII.GetBytes(s)).ToArray();
+        var wordBytes = words.Select(s => Encoding.ASCII.GetBytes(s)).ToArray();
 
         foreach (int pid in JavaPids())
         {
@@ -407,9 +407,9 @@ internal sealed class Scanner
 
             try
             {
-                var names = new HashSet<string>();
+                var packagesFound = new HashSet<string>();
                 var wordsFound = new HashSet<string>();
-                var mods = new HashSet<string>();
+                var stringsFound = new HashSet<string>();
                 var loaderClasses = new HashSet<string>();
                 long scanned = 0;
                 const long limit = 6L * 1024 * 1024 * 1024;
@@ -438,19 +438,19 @@ internal sealed class Scanner
                             scanned += n;
 
                             for (int i = 0; i < needles.Length; i++)
-                                if (!names.Contains(packages[i]) && Contains(buffer, n, needles[i]))
-                                    names.Add(packages[i]);
+                                if (!packagesFound.Contains(packages[i]) && Contains(buffer, n, needles[i]))
+                                    packagesFound.Add(packages[i]);
 
                             for (int i = 0; i < fileBytes.Length; i++)
                                 if (!loaderClasses.Contains(fileClasses[i]) && Contains(buffer, n, fileBytes[i]))
                                     loaderClasses.Add(fileClasses[i]);
 
-                            for (int i = 0; i < titles.Length; i++)
-                                if (!mods.Contains(strings[i]) && Contains(buffer, n, titles[i]))
-                                    mods.Add(strings[i]);
+                            for (int i = 0; i < stringBytes.Length; i++)
+                                if (!stringsFound.Contains(strings[i]) && Contains(buffer, n, stringBytes[i]))
+                                    stringsFound.Add(strings[i]);
 
-                            for (int i = 0; i < withWords.Length; i++)
-                                if (!wordsFound.Contains(words[i]) && Contains(buffer, n, withWords[i]))
+                            for (int i = 0; i < wordBytes.Length; i++)
+                                if (!wordsFound.Contains(words[i]) && Contains(buffer, n, wordBytes[i]))
                                     wordsFound.Add(words[i]);
                         }
                     }
@@ -459,13 +459,13 @@ internal sealed class Scanner
                     if (size <= 0) break;
                 }
 
-                foreach (string n in names)
+                foreach (string n in packagesFound)
                     Add(Level.Found, "Инжекты в Minecraft", $"в памяти Java признак чита: {n}");
                 if (loaderClasses.Count == fileClasses.Length)
                     Add(Level.Found, "Инжекты в Minecraft",
                         "в памяти Java классы загрузчика DoomsDay (net/java/l, g, k, y)");
-                foreach (string mod in mods)
-                    Add(Level.Suspicious, "Инжекты в Minecraft", "в памяти Java встречается " + mod);
+                foreach (string text in stringsFound)
+                    Add(Level.Suspicious, "Инжекты в Minecraft", "в памяти Java встречается " + text);
 
                 if (wordsFound.Count >= 3)
                     Add(Level.Found, "Инжекты в Minecraft",
@@ -1415,8 +1415,8 @@ internal sealed class Scanner
     {
         var info = new FileInfo(path);
         if (info.Length < 40_000 || info.Length > 80_000_000) return;
-        string base1 = Path.GetFileName(path).ToLowerInvariant();
-        if (System.Text.RegularExpressions.Regex.IsMatch(base1,
+        string lowerName = Path.GetFileName(path).ToLowerInvariant();
+        if (System.Text.RegularExpressions.Regex.IsMatch(lowerName,
             @"^(jvm|java|jli|jdwp|instrument|jimage|verify|zip|net|nio|coreclr|clrjit|singlefilehost|hostfxr|hostpolicy|chrome_elf|msys-2\.0)\.(dll|exe)$")) return;
         string? signer = Signer(path);
         if (signer != null && CheatSigner.IsMatch(signer))
