@@ -432,7 +432,7 @@ internal sealed class Scanner
                         for (long offset = 0; offset < size; offset += buffer.Length - 64)
                         {
                             if (!Native.ReadProcessMemory(process, new IntPtr(info.BaseAddress.ToInt64() + offset),
-                                    buffer, new IntPtr(Math.Min((long)buffer.Length, size - offset)), out IntPtr got))
+                                    buffer, new IntPtr(Math.Min(buffer.Length, size - offset)), out IntPtr got))
                                 break;
                             int n = got.ToInt32();
                             scanned += n;
@@ -487,15 +487,15 @@ internal sealed class Scanner
 
     private static bool Contains(byte[] hay, int len, byte[] needle)
     {
-        int j = needle[0];
+        byte first = needle[0];
         int limit = len - needle.Length;
-        int at = Array.IndexOf(hay, (byte)j, 0, Math.Max(0, limit + 1));
+        int at = Array.IndexOf(hay, first, 0, Math.Max(0, limit + 1));
         while (at >= 0)
         {
             int i = 1;
             while (i < needle.Length && hay[at + i] == needle[i]) i++;
             if (i == needle.Length) return true;
-            at = at + 1 <= limit ? Array.IndexOf(hay, (byte)j, at + 1, limit - at) : -1;
+            at = at + 1 <= limit ? Array.IndexOf(hay, first, at + 1, limit - at) : -1;
         }
         return false;
     }
@@ -506,7 +506,7 @@ internal sealed class Scanner
     {
         // 25565 открывает не только Minecraft, поэтому считаем только запущенную Java
         var javaPids = new HashSet<int>(JavaPids());
-        var start = new System.Diagnostics.ProcessStartInfo("netstat", "-ano")
+        var start = new ProcessStartInfo("netstat", "-ano")
         { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
         using var proc = Process.Start(start)!;
         string netstat = proc.StandardOutput.ReadToEnd();
@@ -548,7 +548,7 @@ internal sealed class Scanner
 
     private void CheckDnsCache()
     {
-        var start = new System.Diagnostics.ProcessStartInfo("ipconfig", "/displaydns")
+        var start = new ProcessStartInfo("ipconfig", "/displaydns")
         { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
         using var proc = Process.Start(start)!;
         string cache = proc.StandardOutput.ReadToEnd().ToLowerInvariant();
@@ -704,7 +704,7 @@ internal sealed class Scanner
             { Skipped.Add($"Слишком большой jar, не вскрывался: {Mask(path)}"); return; }
 
             var f = new JarFacts();
-            using (var zip = System.IO.Compression.ZipFile.OpenRead(path))
+            using (var zip = ZipFile.OpenRead(path))
                 ReadZip(zip, shown, f, 0);
 
             Judge(f, label, section, info.Length);
@@ -876,7 +876,7 @@ internal sealed class Scanner
         }
     }
 
-    private static string ReadText(System.IO.Compression.ZipArchiveEntry entry, int limit)
+    private static string ReadText(ZipArchiveEntry entry, int limit)
     {
         using var read = new StreamReader(entry.Open());
         var block = new char[limit];
@@ -889,7 +889,7 @@ internal sealed class Scanner
         e.StartsWith("com/") || e.StartsWith("net/minecraft/") || e.StartsWith("javax/") ||
         e.StartsWith("META-INF/");
 
-    private static bool IsAllZero(System.IO.Compression.ZipArchiveEntry entry)
+    private static bool IsAllZero(ZipArchiveEntry entry)
     {
         using Stream s = entry.Open();
         var buf = new byte[65536];
@@ -899,7 +899,7 @@ internal sealed class Scanner
         return true;
     }
 
-    private static bool LooksEncrypted(System.IO.Compression.ZipArchiveEntry entry)
+    private static bool LooksEncrypted(ZipArchiveEntry entry)
     {
         var counts = new int[256];
         int total = 0;
@@ -936,9 +936,9 @@ internal sealed class Scanner
         string? strong = Rules.StrongHit(id);
         if (strong != null)
             f.Point(5, $"id мода {id}");
-        string file = System.Text.RegularExpressions.Regex.Replace(
+        string file = Regex.Replace(
             fileName.ToLowerInvariant(), @"[^a-z0-9]", "");
-        string word = System.Text.RegularExpressions.Regex.Replace(id.ToLowerInvariant(), @"[^a-z0-9]", "");
+        string word = Regex.Replace(id.ToLowerInvariant(), @"[^a-z0-9]", "");
         if (word.Length >= 3 && !file.Contains(word))
         {
             string prefix = word.Substring(0, Math.Min(4, word.Length));
@@ -1164,8 +1164,8 @@ internal sealed class Scanner
         try
         {
             using Stream raw = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
-            using Stream inp = ext == ".gz" ? new System.IO.Compression.GZipStream(raw, System.IO.Compression.CompressionMode.Decompress) : raw;
-            using var reader = new StreamReader(inp, System.Text.Encoding.UTF8);
+            using Stream inp = ext == ".gz" ? new GZipStream(raw, CompressionMode.Decompress) : raw;
+            using var reader = new StreamReader(inp, Encoding.UTF8);
             string? line;
             bool loadingList = false;
             long scanned = 0;
@@ -1192,7 +1192,7 @@ internal sealed class Scanner
                 int chat = line.IndexOf("[CHAT]", StringComparison.Ordinal);
                 if (chat >= 0)
                 {
-                    if (System.Text.RegularExpressions.Regex.IsMatch(line.Substring(chat + 6), @"^\s*\[(UseLogger|Use Logger)\]"))
+                    if (Regex.IsMatch(line.Substring(chat + 6), @"^\s*\[(UseLogger|Use Logger)\]"))
                         Add(Level.Found, "Логи Minecraft", $"в {name} вывод модуля чит-клиента Use Logger");
                     continue;
                 }
@@ -1298,10 +1298,9 @@ internal sealed class Scanner
             .OrderByDescending(x => SafeTime(x.Key)).ToList();
         int done = 0, left = 0;
         double stopAt = watch.Elapsed.TotalSeconds + 180;
-        var files = work;
 
         var options = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(2, Math.Min(6, Environment.ProcessorCount - 1)) };
-        Parallel.ForEach(files, options, item =>
+        Parallel.ForEach(work, options, item =>
         {
             if (Cancel || watch.Elapsed.TotalSeconds > stopAt) { Interlocked.Increment(ref left); return; }
             try
@@ -1416,7 +1415,7 @@ internal sealed class Scanner
         var info = new FileInfo(path);
         if (info.Length < 40_000 || info.Length > 80_000_000) return;
         string lowerName = Path.GetFileName(path).ToLowerInvariant();
-        if (System.Text.RegularExpressions.Regex.IsMatch(lowerName,
+        if (Regex.IsMatch(lowerName,
             @"^(jvm|java|jli|jdwp|instrument|jimage|verify|zip|net|nio|coreclr|clrjit|singlefilehost|hostfxr|hostpolicy|chrome_elf|msys-2\.0)\.(dll|exe)$")) return;
         string? signer = Signer(path);
         if (signer != null && CheatSigner.IsMatch(signer))
@@ -1440,7 +1439,7 @@ internal sealed class Scanner
                 if (Rules.Hashes.TryGetValue(BitConverter.ToString(sha.ComputeHash(buf)).Replace("-", "").ToLowerInvariant(), out string? hash))
                     Add(Level.Found, section, $"{Path.GetFileName(path)} ({path}): хеш совпал, это {hash}");
 
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         for (int i = 0; i < buf.Length; i++) if (buf[i] != 0) sb.Append((char)buf[i]);
         string text = sb.ToString().ToLowerInvariant();
         var cheatList = new List<string>();
@@ -1546,7 +1545,7 @@ internal sealed class Scanner
 
     private static string Rot13(string text)
     {
-        var b = new System.Text.StringBuilder(text.Length);
+        var b = new StringBuilder(text.Length);
         foreach (char c in text)
             if (c >= 'a' && c <= 'z') b.Append((char)('a' + (c - 'a' + 13) % 26));
             else if (c >= 'A' && c <= 'Z') b.Append((char)('A' + (c - 'A' + 13) % 26));
@@ -1619,7 +1618,7 @@ internal sealed class Scanner
                     {
                         DateTime? when = entries.GetValue(value) is byte[] data && data.Length >= 8
                             ? DateTime.FromFileTimeUtc(BitConverter.ToInt64(data, 0))
-                            : (DateTime?)null;
+                            : null;
                         HistoryHit("BAM", value, when);
                     }
                 }
