@@ -21,7 +21,7 @@ internal sealed class Scanner
     // слабые совпадения выводим только небольшой горстью, остальные лишь считаем
     private const int WeakCap = 60;
     private readonly List<string> extraDirs;
-    private readonly bool fixture;   // /тест: обходит только extraDirs, игровые папки пользователя не трогаем
+    private readonly bool fixture;   // --fixture: обходит только extraDirs, игровые папки пользователя не трогаем
 
     public Scanner(ScanOptions options)
     {
