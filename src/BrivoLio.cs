@@ -49,9 +49,9 @@ namespace BrivoLio
             b.AppendLine("Найдено: " + f.Count(x => x.Level == Level.Found) + ", подозрительно: " + f.Count(x => x.Level == Level.Suspicious));
             b.AppendLine("Права администратора: " + (Scanner.IsAdmin() ? "да" : "нет") + ", jar вскрыто: " + scanner.JarsScanned +
                          ", файлов просмотрено: " + scanner.FilesWalked + ", заняло " + (int)took.TotalSeconds + " с");
-            b.AppendLine("Компьютер включён с: " + DateTime.Now.AddMilliseconds(-(double)(uint)Environment.TickCount).ToString("dd.MM.yyyy HH:mm") + ", " + WindowsName());
+            b.AppendLine("Компьютер включён с: " + DateTime.Now.AddMilliseconds(-(uint)Environment.TickCount).ToString("dd.MM.yyyy HH:mm") + ", " + WindowsName());
             b.AppendLine();
-            foreach (Level level in new Level[] { Level.Found, Level.Suspicious, default(Level) })
+            foreach (Level level in new Level[] { Level.Found, Level.Suspicious, Level.Info })
             {
                 foreach (Finding x in f.Where(x => x.Level == level))
                     b.AppendLine("[" + LevelName(level) + "] " + x.Section + ": " + x.Text);
