@@ -106,7 +106,7 @@ namespace BrivoLio
             }
 
             Content = root;
-            try { Icon = System.Windows.Media.Imaging.BitmapFrame.Create(typeof(MainWindow).Assembly.GetManifestResourceStream("frog.ico")); }
+            try { Icon = BitmapFrame.Create(typeof(MainWindow).Assembly.GetManifestResourceStream("frog.ico")); }
             catch (Exception) { }
 
             view = CollectionViewSource.GetDefaultView(findings);
