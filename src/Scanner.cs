@@ -1354,7 +1354,7 @@ internal sealed class Scanner
             if (hit != null && ext == ".exe")
             {
                 string? signer = Signer(file);
-                if (signer != null && TrustedSigner.IsMatch(signer) && IsSigned(file)) hit = null;
+                if (signer != null && TrustedSigner.IsMatch(signer) && Native.Trusted(file)) hit = null;
             }
             if (hit != null)
                 Add(ext is ".jar" or ".exe" ? Level.Found : Level.Suspicious, "Файлы на дисках", $"{file}: в имени {hit}");
@@ -1420,7 +1420,7 @@ internal sealed class Scanner
         string? signer = Signer(path);
         if (signer != null && CheatSigner.IsMatch(signer))
             Add(Level.Found, section, $"{Path.GetFileName(path)} ({path}): подпись как у образца лоадера Nursultan: {signer}");
-        if (signer != null && TrustedSigner.IsMatch(signer) && IsSigned(path)) return;
+        if (signer != null && TrustedSigner.IsMatch(signer) && Native.Trusted(path)) return;
 
         byte[] buf;
         using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete))
